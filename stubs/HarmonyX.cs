@@ -3,5 +3,5 @@ namespace HarmonyLib;
 
 public static class HarmonyX
 {
-	public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
 }

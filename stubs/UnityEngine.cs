@@ -6,8 +6,8 @@ namespace UnityEngine;
 
 public class Object
 {
-	// Calls the object's OnDestroy, as Unity does.
-	public static void Destroy(Object obj) => obj.GetType().GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(obj, null);
+    // Calls the object's OnDestroy, as Unity does.
+    public static void Destroy(Object obj) => obj.GetType().GetMethod("OnDestroy", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(obj, null);
 }
 
 public class MonoBehaviour : Object;
@@ -18,27 +18,27 @@ public record struct Rect(float x, float y, float width, float height);
 
 public class Texture2D(int width, int height)
 {
-	public int width = width, height = height;
+    public int width = width, height = height;
 }
 
 public static class ImageConversion
 {
-	// Reads the size from a PNG's header; the pixels are not decoded.
-	public static bool LoadImage(this Texture2D tex, byte[] data)
-	{
-		if (!data.AsSpan(1, 3).SequenceEqual("PNG"u8)) return false;
-		tex.width = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16));
-		tex.height = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20));
-		return true;
-	}
+    // Takes the size from a PNG's header; the pixels are not decoded.
+    public static bool LoadImage(this Texture2D tex, byte[] data)
+    {
+        if (!data.AsSpan(1, 3).SequenceEqual("PNG"u8)) return false;
+        tex.width = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16));
+        tex.height = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20));
+        return true;
+    }
 }
 
 public class Sprite : Object
 {
-	public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
 }
 
 public static class Debug
 {
-	public static void LogWarning(object message) => Console.WriteLine(message);
+    public static void LogWarning(object message) => Console.WriteLine(message);
 }

@@ -1,10 +1,8 @@
-using System;
-
 namespace Endurance.Utils;
 
 public static class FloatExtensions
 {
-    // The value truncated, not rounded, to that many decimals; through decimal, so 0.29f stays 0.29.
+    // Truncated, not rounded, to that many decimals; through decimal, so that 0.29f stays 0.29.
     public static float tFloat(this float value, int digits)
     {
         decimal scale = (decimal)Math.Pow(10, digits);

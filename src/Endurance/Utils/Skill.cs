@@ -1,13 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
 namespace Endurance.Utils;
 
+/// <summary>
+/// A custom skill, with its icon from the embedded resource of that name. The game finds its definition through the
+/// patches below, which also apply its gain factor and its loss on death.
+/// </summary>
 [HarmonyPatch]
 public class Skill
 {
@@ -16,6 +16,7 @@ public class Skill
     private readonly Skills.SkillDef skillDef = new();
     public readonly LocalizedText Description;
     public bool Configurable = true;
+    // Multiplies every raise of the skill.
     public float SkillGainFactor = 1f;
     // The percent of its level lost on death, in place of the game's own loss.
     public int SkillLoss;
@@ -27,7 +28,8 @@ public class Skill
         Texture2D texture = new(0, 0);
         texture.LoadImage(data.ToArray());
         skillDef.m_icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
-        skills[skillDef.m_skill = fromName(englishName)] = this;
+        skillDef.m_skill = fromName(englishName);
+        skills[skillDef.m_skill] = this;
         Description = new LocalizedText(skillDef);
     }
 
@@ -38,30 +40,26 @@ public class Skill
         public void English(string text) => skillDef.m_description = text;
     }
 
-    [HarmonyPostfix]
-    [HarmonyPatch(typeof(Skills), nameof(Skills.GetSkillDef))]
+    [HarmonyPostfix, HarmonyPatch(typeof(Skills), nameof(Skills.GetSkillDef))]
     private static void GetSkillDef_Postfix(Skills.SkillType type, ref Skills.SkillDef __result) => __result ??= skills.GetValueOrDefault(type)?.skillDef;
 
-    [HarmonyPrefix]
-    [HarmonyPatch(typeof(Skills), nameof(Skills.RaiseSkill))]
+    [HarmonyPrefix, HarmonyPatch(typeof(Skills), nameof(Skills.RaiseSkill))]
     private static void RaiseSkill_Prefix(Skills.SkillType skillType, ref float factor) => factor *= skills.GetValueOrDefault(skillType)?.SkillGainFactor ?? 1f;
 
-    // The game lowers only the other skills; the custom ones lose their own share.
-    [HarmonyPrefix]
-    [HarmonyPatch(typeof(Skills), nameof(Skills.LowerAllSkills))]
+    // The game lowers the other skills, then the custom ones lose their own share.
+    [HarmonyPrefix, HarmonyPatch(typeof(Skills), nameof(Skills.LowerAllSkills))]
     private static void LowerAllSkills_Prefix(Skills __instance, out Dictionary<Skills.SkillType, Skills.Skill> __state)
     {
         __state = __instance.m_skillData;
         __instance.m_skillData = __state.Where(pair => !skills.ContainsKey(pair.Key)).ToDictionary();
     }
 
-    [HarmonyPostfix]
-    [HarmonyPatch(typeof(Skills), nameof(Skills.LowerAllSkills))]
+    [HarmonyPostfix, HarmonyPatch(typeof(Skills), nameof(Skills.LowerAllSkills))]
     private static void LowerAllSkills_Postfix(Skills __instance, Dictionary<Skills.SkillType, Skills.Skill> __state)
     {
         __instance.m_skillData = __state;
         foreach ((Skills.SkillType type, Skills.Skill skill) in __state)
-            skill.m_level -= skill.m_level * (skills.GetValueOrDefault(type)?.SkillLoss ?? 0) / 100f;
+            if (skills.TryGetValue(type, out Skill custom)) skill.m_level -= skill.m_level * custom.SkillLoss / 100f;
     }
 }
 
