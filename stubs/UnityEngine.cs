@@ -37,8 +37,3 @@ public class Sprite : Object
 {
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
 }
-
-public static class Debug
-{
-    public static void LogWarning(object message) => Console.WriteLine(message);
-}
