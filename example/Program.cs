@@ -7,6 +7,8 @@ plugin.Awake();
 Player player = new();
 player.Awake();
 Player.m_localPlayer = player;
+player.SetMaxStamina(50f, false);
+player.m_stamina = player.m_maxStamina;
 while (Console.ReadLine()?.Split(' ', StringSplitOptions.RemoveEmptyEntries) is { } words && words is not ["quit"])
 {
     switch (words)
