@@ -89,7 +89,7 @@ namespace Endurance
             if (!File.Exists(configFileFullPath)) return;
             try
             {
-                Logging.LogDebug($"OnConfigChanged called..");
+                Logging.LogDebug("OnConfigChanged called..");
                 // A malformed file throws here; the catch only logs, and the game keeps running.
                 Config.Reload();
             }

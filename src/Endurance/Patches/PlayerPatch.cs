@@ -17,7 +17,7 @@ public class PlayerPatch
     {
         __instance.m_nview.Register<int>("Endurance IncreaseSkill", (_, factor) =>
         {
-            __instance.RaiseSkill("Endurance", (float)factor);
+            __instance.RaiseSkill("Endurance", factor);
         });
     }
 
@@ -30,7 +30,7 @@ public class PlayerPatch
         {
             return;
         }
-        __instance.m_nview.GetZDO().Set($"Endurance Skill Factor", __instance.GetSkillFactor(Skill.fromName("Endurance")));
+        __instance.m_nview.GetZDO().Set("Endurance Skill Factor", __instance.GetSkillFactor(Skill.fromName("Endurance")));
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.RPC_UseStamina))]
@@ -39,7 +39,7 @@ public class PlayerPatch
     {
         // Stamina spent accumulates in the player's ZDO across calls until it passes the
         // configured threshold.
-        var currentThreshold = ___m_nview.GetZDO().GetFloat($"endurance_stamina_threshold");
+        var currentThreshold = ___m_nview.GetZDO().GetFloat("endurance_stamina_threshold");
         currentThreshold += v;
         
         if (currentThreshold > Plugin._staminaThreshold.Value)
@@ -47,12 +47,12 @@ public class PlayerPatch
             // The raise is scaled by the accumulated amount relative to max stamina, e.g. 60 spent
             // with 100 max stamina raises the skill by 0.6. The counter then restarts at zero.
             var percentage = currentThreshold / __instance.GetMaxStamina();
-            __instance.RaiseSkill(Skill.fromName("Endurance"), percentage * 1.0f);
-            ___m_nview.GetZDO().Set($"endurance_stamina_threshold", 0f);
+            __instance.RaiseSkill(Skill.fromName("Endurance"), percentage);
+            ___m_nview.GetZDO().Set("endurance_stamina_threshold", 0f);
         }
         else
         {
-            ___m_nview.GetZDO().Set($"endurance_stamina_threshold", currentThreshold);
+            ___m_nview.GetZDO().Set("endurance_stamina_threshold", currentThreshold);
         }
     }
     
