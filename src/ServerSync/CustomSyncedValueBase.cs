@@ -54,8 +54,7 @@ sealed class CustomSyncedValue<T> : CustomSyncedValueBase
 	{
 		// Only while this side owns the value does assignment change it. Otherwise the value is
 		// kept in LocalBaseValue.
-		bool isEarly = localIsOwner;
-		if (isEarly)
+		if (localIsOwner)
 		{
 			Value = value;
 		}

@@ -44,8 +44,7 @@ class SyncedConfigEntry<T> : OwnConfigEntryBase
 	public void AssignLocalValue(T value)
 	{
 		// During the initial start-up we need to set the config value instead. Otherwise, the initial value that gets written to the file will be the one from the server.
-		bool isEarly = LocalBaseValue == null;
-		if (isEarly)
+		if (LocalBaseValue == null)
 		{
 			Value = value;
 		}
