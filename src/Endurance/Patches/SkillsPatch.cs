@@ -28,8 +28,8 @@ public class SkillsPatch
             float percentage = skill.m_accumulator / (skill.GetNextLevelRequirement() / 100f);
             __instance.m_player.Message(MessageHud.MessageType.TopLeft, string.Format(
                 "Level {0} Endurance [{1}/{2}] ({3}%)",
-                skill.m_level.tFloat(0), skill.m_accumulator.tFloat(2),
-                skill.GetNextLevelRequirement().tFloat(2), percentage.tFloat(0)), 0,
+                skill.m_level.Truncate(0), skill.m_accumulator.Truncate(2),
+                skill.GetNextLevelRequirement().Truncate(2), percentage.Truncate(0)), 0,
                 skill.m_info.m_icon);
         }
         catch{}
